@@ -1,0 +1,7 @@
+namespace Terminal.Sdk.Models
+{
+    public class EmptyTaskPayload
+    {
+
+    }
+}

@@ -247,7 +247,7 @@ namespace Terminal.Sdk.Services
                 var info = JsonConvert.DeserializeObject<ConnectDTO>(stringResult);
 
                 info?.Tasks?.Where(item => item?.Status == TerminalTaskStatus.InProcess)
-                                .ToList().ForEach(item => _ = JsonConvert.SerializeObject(new TerminalMessage<TerminalTask>("create_task", item)));
+                                .ToList().ForEach(item => _received.OnNext(JsonConvert.SerializeObject(new TerminalMessage<TerminalTask>("create_task", item))));
 
                 if (info?.Config?.Key == componentName)
                 {

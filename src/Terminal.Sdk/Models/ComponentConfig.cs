@@ -1,0 +1,6 @@
+namespace Terminal.Sdk.Models
+{
+    public class ComponentConfig : UpdateConfig<object>
+    {
+    }
+}

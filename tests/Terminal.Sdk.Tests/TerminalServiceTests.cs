@@ -128,6 +128,7 @@ namespace Terminal.Sdk.Tests
 
             await _terminalService.TaskCompleteAsync((Guid)created["id"], TerminalTaskStatus.Completed, new { text = "done" }, filePath);
             await _terminalService.TaskCompleteAsync(Guid.NewGuid(), TerminalTaskStatus.Completed, new { text = "unknown" });
+            File.Delete(filePath);
 
             var task = await Http.GetFromJsonAsync<JsonNode>($"/api/v1/tasks/{created["id"]}");
             Assert.Equal("Completed", (string)task["status"]);

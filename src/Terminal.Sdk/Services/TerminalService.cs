@@ -54,7 +54,7 @@ namespace Terminal.Sdk.Services
 
         public void OnTaskCreated<TPayload>(string methodName, Action<TerminalTask<TPayload>> handler) where TPayload : class
         {
-            var subscription = _received.AsObservable()
+            _received.AsObservable()
                     .Where(text => JsonConvert.DeserializeObject<TerminalMessage>(text).Method == "create_task")
                     .Where(text => JsonConvert.DeserializeObject<TerminalMessage<TerminalTask>>(text).Data.Method == methodName)
                     .Subscribe(async (text) =>
@@ -110,7 +110,7 @@ namespace Terminal.Sdk.Services
 
                 response.EnsureSuccessStatusCode();
 
-                var responseQ = await response.Content.ReadAsStringAsync();
+                await response.Content.ReadAsStringAsync();
             }
             catch (Exception ex)
             {
@@ -134,7 +134,7 @@ namespace Terminal.Sdk.Services
 
             response.EnsureSuccessStatusCode();
 
-            var responseQ = await response.Content.ReadAsStringAsync();
+            await response.Content.ReadAsStringAsync();
         }
 
         public async Task UpdateAttributesAsync(UpdateAttributeBody[] attributes)
@@ -152,7 +152,7 @@ namespace Terminal.Sdk.Services
 
             response.EnsureSuccessStatusCode();
 
-            var responseQ = await response.Content.ReadAsStringAsync();
+            await response.Content.ReadAsStringAsync();
         }
 
         public async Task ConnectAsync()
@@ -161,7 +161,6 @@ namespace Terminal.Sdk.Services
             {
                 var terminalId = _settings.TerminalId;
                 var componentName = _settings.ComponentKey;
-                var token = _settings.ComponentToken;
                 for (int i = 0; i < 20; i++)
                 {
                     try
